@@ -180,11 +180,15 @@ static class Program
     {
         try
         {
-            // Every sibling folder is removed, including other starters' leftover .tmp folders. A
+            // Every sibling folder is removed, including leftover .tmp folders of starters that have
+            // exited. A .tmp folder whose starter is still running is being unpacked, so it stays. A
             // missing root or an access failure is ignored.
             foreach (string dir in Directory.GetDirectories(root))
             {
-                if (Path.GetFileName(dir) == stamp)
+                string name = Path.GetFileName(dir);
+                int at = name.LastIndexOf(".tmp-");
+                int id;
+                if (name == stamp || at >= 0 && int.TryParse(name.Substring(at + 5), out id) && Running(id))
                 {
                     continue;
                 }
@@ -193,6 +197,12 @@ static class Program
             }
         }
         catch (Exception) { }
+    }
+
+    private static bool Running(int id)
+    {
+        try { Process.GetProcessById(id).Dispose(); return true; }
+        catch (ArgumentException) { return false; }
     }
 
     private static Stream Open(string name)

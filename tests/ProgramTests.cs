@@ -77,7 +77,8 @@ public class ProgramTests : IDisposable
     public void StartRemovesOtherStampsAndLeftovers()
     {
         string other = Path.Combine(Launcher, "0.9.0");
-        string leftover = Path.Combine(Launcher, Stamp + ".tmp-12345");
+        // No process has an id past Linux's largest pid, so this starter has exited.
+        string leftover = Path.Combine(Launcher, Stamp + ".tmp-4194305");
         foreach (string folder in new[] { other, leftover })
         {
             Directory.CreateDirectory(folder);
