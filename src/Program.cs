@@ -110,12 +110,14 @@ static class Program
             finally
             {
                 // Closing must go through the UI thread, and it ends Application.Run in Unpack.
-                // This runs in finally so the splash closes on failure too.
-                splash.BeginInvoke((MethodInvoker) splash.Close);
+                // This runs in finally so the splash closes on failure too. A splash that the user
+                // closed already has no window handle left, and then there is nothing to close.
+                try { splash.BeginInvoke((MethodInvoker) splash.Close); }
+                catch (InvalidOperationException) { }
             }
         });
-        // The worker starts only once the splash is shown, so BeginInvoke always has a window
-        // handle to post to.
+        // The worker starts only once the splash is shown, so BeginInvoke has a window handle to
+        // post to unless the user has closed the splash.
         splash.Shown += delegate(object sender, EventArgs e)
         {
             worker.Start();
