@@ -152,13 +152,13 @@ static class Program
         {
             Rectangle r = form.ClientRectangle;
             using (Brush line = new SolidBrush(Color.FromArgb(9, 9, 11)))
-            using (Brush taq = new SolidBrush(Color.FromArgb(60, 133, 39)))
+            using (Brush accent = new SolidBrush(Color.FromArgb(60, 133, 39)))
             {
                 e.Graphics.FillRectangle(line, 0, 0, r.Width, 2);
                 e.Graphics.FillRectangle(line, 0, r.Height - 2, r.Width, 2);
                 e.Graphics.FillRectangle(line, 0, 0, 2, r.Height);
                 e.Graphics.FillRectangle(line, r.Width - 2, 0, 2, r.Height);
-                e.Graphics.FillRectangle(taq, 2, 2, r.Width - 4, 4);
+                e.Graphics.FillRectangle(accent, 2, 2, r.Width - 4, 4);
             }
         };
         Label title = new Label();
